@@ -45,8 +45,9 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (!obj) { return; }
-            if (obj is Component component) { obj = component.gameObject; }
-            if (obj is GameObject go) { go.DestroyNow(); } else { obj.destroyed = true; }
+            obj.destroyed = true;
+            if (obj is GameObject go) { go.DestroyNow(); }
+            else if (obj is Component component) { component.gameObject.components.Remove(component); Behaviours.Call(component, "OnDestroy"); }
         }
     }
 
@@ -134,8 +135,6 @@ namespace UnityEngine
 
         internal void DestroyNow()
         {
-            if (destroyed) { return; }
-            destroyed = true;
             Scene.Remove(this);
             foreach (Component component in components.ToArray())
             {
