@@ -24,7 +24,7 @@ public class Character : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         baseAI = GetComponent<BaseAI>();
-        m_seman = new SEMan(this, m_nview);
+        m_seman = new SEMan(this);
         health = maxHealth = m_health;
         s_characters.Add(this);
     }
@@ -283,10 +283,9 @@ public class SEMan
     public static readonly string[] StaminaActions = { "run", "jump", "attack", "block", "dodge", "swim", "homeitem", "sneak" };
 
     private readonly Character m_character;
-    private readonly ZNetView m_nview;
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
 
-    public SEMan(Character character, ZNetView nview) { m_character = character; m_nview = nview; }
+    public SEMan(Character character) { m_character = character; }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 

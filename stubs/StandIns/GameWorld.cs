@@ -153,14 +153,15 @@ public class StaticTarget : MonoBehaviour { }
 public class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
-    private float health = -1f;
+    private float health;
 
-    public float GetHealth() => health < 0f ? m_health : health;
+    private void Awake() { health = m_health; }
+    public float GetHealth() => health;
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        health = GetHealth() - hit.GetTotalDamage();
+        health -= hit.GetTotalDamage();
         if (health <= 0f) { ZNetScene.instance.Destroy(gameObject); }
     }
 }
@@ -168,14 +169,15 @@ public class WearNTear : MonoBehaviour
 public class Destructible : MonoBehaviour
 {
     public float m_health = 20f;
-    private float health = -1f;
+    private float health;
 
-    public float GetHealth() => health < 0f ? m_health : health;
+    private void Awake() { health = m_health; }
+    public float GetHealth() => health;
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        health = GetHealth() - hit.GetTotalDamage();
+        health -= hit.GetTotalDamage();
         if (health <= 0f) { ZNetScene.instance.Destroy(gameObject); }
     }
 }
@@ -184,15 +186,16 @@ public class TreeBase : MonoBehaviour
 {
     public float m_health = 100f;
     public GameObject m_logPrefab;
-    private float health = -1f;
+    private float health;
 
-    public float GetHealth() => health < 0f ? m_health : health;
+    private void Awake() { health = m_health; }
+    public float GetHealth() => health;
     public void Damage(HitData hit) { RPC_Damage(0L, hit); }
 
     // A felled tree drops its log and goes.
     private void RPC_Damage(long sender, HitData hit)
     {
-        health = GetHealth() - hit.GetTotalDamage();
+        health -= hit.GetTotalDamage();
         if (health > 0f) { return; }
         SpawnLog(hit.m_point);
         ZNetScene.instance.Destroy(gameObject);
@@ -271,9 +274,9 @@ public class MonsterAI : BaseAI
 public class EnvMan
 {
     public static EnvMan instance;
-    internal Vector3 m_windDir = Quaternion.Euler(0f, 200f, 0f) * Vector3.forward;
+    private readonly Vector3 windDir = Quaternion.Euler(0f, 200f, 0f) * Vector3.forward;
 
-    public Vector3 GetWindDir() => m_windDir;
+    public Vector3 GetWindDir() => windDir;
 }
 
 public class Ship : MonoBehaviour { }

@@ -56,7 +56,6 @@ namespace StandInGame
             }
             Heightmap.s_biome = Heightmap.Biome.Meadows;
             Localization.instance.SetLanguage("English");
-            EnvMan.instance.m_windDir = new EnvMan().m_windDir;
             SpawnLocalPlayer();
         }
 
