@@ -251,8 +251,7 @@ namespace StandInGame
             Collider under = terrain.GetComponent<Collider>();
             if (kind == "built")
             {
-                floor = Object.Instantiate(ZNetScene.instance.GetPrefab("wood_wall"), LocalPlayer.transform.position, Quaternion.identity);
-                floor.GetComponent<Piece>().SetCreator(ZNet.instance.GetUID());
+                floor = Place(ZNetScene.instance.GetPrefab("wood_wall"), LocalPlayer.transform.position);
                 under = floor.GetComponent<Collider>();
             }
             LocalPlayer.m_lastGroundCollider = under;
@@ -289,9 +288,16 @@ namespace StandInGame
         {
             GameObject prefab = Prefab(name, "piece");
             if (prefab.GetComponent<Piece>() == null) { throw new CommandError(name + " is not a piece"); }
-            GameObject built = Object.Instantiate(prefab, LocalPlayer.transform.position + new Vector3(0f, 0f, 2f), Quaternion.identity);
-            built.GetComponent<Piece>().SetCreator(ZNet.instance.GetUID());
+            Place(prefab, LocalPlayer.transform.position + new Vector3(0f, 0f, 2f));
             return "built " + name;
+        }
+
+        // A piece the player places, so it counts as player-built.
+        private static GameObject Place(GameObject piecePrefab, Vector3 position)
+        {
+            GameObject placed = Object.Instantiate(piecePrefab, position, Quaternion.identity);
+            placed.GetComponent<Piece>().SetCreator(ZNet.instance.GetUID());
+            return placed;
         }
 
         private static Character FindCharacter(string name)
