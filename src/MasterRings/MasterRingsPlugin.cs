@@ -260,7 +260,7 @@ namespace AllaRio.MasterRings
         }
 
         internal static bool HasRing(Player p, string prefab) { return string.Equals(EquippedMasterRing(p), prefab, StringComparison.Ordinal); }
-        internal static string RingPrefabOf(ItemDrop.ItemData item) { return item != null && item.m_dropPrefab != null ? PrefabNameOf(item.m_dropPrefab) : string.Empty; }
+        internal static string RingPrefabOf(ItemDrop.ItemData item) { return item != null && item.m_dropPrefab != null ? PrefabNameOf(item.m_dropPrefab) : null; }
         internal static bool IsMasterRing(ItemDrop.ItemData item) { return MasterRingPrefabs.Contains(RingPrefabOf(item)); }
         internal static Heightmap.Biome Biome(Player p) { return p == null ? Heightmap.Biome.None : p.GetCurrentBiome(); }
 

@@ -67,7 +67,8 @@ namespace MasterRings.Tests
             string folder = Game.NewFolder();
             Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "allario.masterrings.cfg"), "[Diagnostics]\nEnabled = true\n");
-            string output = Game.Play(folder, "", "equip MR_MeadowsLordRing", "wait 1", "quit");
+            string output = Game.Play(folder, "", "wait 1", "equip MR_MeadowsLordRing", "wait 1", "quit");
+            Assert.Contains(" ring=none biome=Meadows", output);
             Assert.Contains("[Info:Master Rings] [DIAG] GroundDetection surface=Natural", output);
             Assert.Contains("Enabled = true", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "allario.masterrings.cfg")));
         }
