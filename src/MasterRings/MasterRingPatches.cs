@@ -111,7 +111,7 @@ namespace AllaRio.MasterRings
             // Equipping this ring clears an existing Wet effect at once. The AddStatusEffect
             // prefix only blocks new Wet effects, so one already running would otherwise last
             // until it expired.
-            if (string.Equals(MasterRingsPlugin.RingPrefabOf(item), "MR_DreadfulRing", StringComparison.Ordinal))
+            if (string.Equals(MasterRingsPlugin.RingPrefabOf(item), MasterRingsPlugin.Dreadful, StringComparison.Ordinal))
             {
                 var seManager = player.GetSEMan();
                 if (seManager != null && seManager.HaveStatusEffect(SEMan.s_statusEffectWet))
@@ -276,9 +276,9 @@ namespace AllaRio.MasterRings
         {
             var player = Player.m_localPlayer;
             if (player == null) return;
-            if (skillType == Skills.SkillType.Crafting && MasterRingsPlugin.HasRing(player, "MR_MeadowsLordRing") && MasterRingsPlugin.CorrectBiome(player, "MR_MeadowsLordRing"))
+            if (skillType == Skills.SkillType.Crafting && MasterRingsPlugin.HasRing(player, MasterRingsPlugin.Meadows) && MasterRingsPlugin.CorrectBiome(player, MasterRingsPlugin.Meadows))
                 __result += 20f;
-            if (skillType == Skills.SkillType.Farming && MasterRingsPlugin.HasRing(player, "MR_SylvianRing") && MasterRingsPlugin.CorrectBiome(player, "MR_SylvianRing"))
+            if (skillType == Skills.SkillType.Farming && MasterRingsPlugin.HasRing(player, MasterRingsPlugin.Sylvian) && MasterRingsPlugin.CorrectBiome(player, MasterRingsPlugin.Sylvian))
                 __result += 20f;
         }
     }
@@ -299,7 +299,7 @@ namespace AllaRio.MasterRings
             if (MasterRingsPlugin.IsLichSkeleton(attacker)) { float wanted=MasterRingsPlugin.LichSkeletonDamage(attacker); if (wanted > 0f) { hit.m_damage=default(HitData.DamageTypes); hit.m_damage.m_damage=wanted; } }
             // With the Meadows ring in its home biome, player hits on Meadows animals deal 20%
             // more, so 10 damage becomes 12.
-            if (attacker is Player player && MasterRingsPlugin.HasRing(player, "MR_MeadowsLordRing") && MasterRingsPlugin.CorrectBiome(player, "MR_MeadowsLordRing") && MasterRingsPlugin.IsMeadowsAnimal(__instance))
+            if (attacker is Player player && MasterRingsPlugin.HasRing(player, MasterRingsPlugin.Meadows) && MasterRingsPlugin.CorrectBiome(player, MasterRingsPlugin.Meadows) && MasterRingsPlugin.IsMeadowsAnimal(__instance))
                 hit.m_damage.Modify(1.20f);
             return true;
         }
@@ -324,7 +324,7 @@ namespace AllaRio.MasterRings
         private static bool Prefix(StatusEffect __instance)
         {
             var player = __instance.m_character as Player;
-            if (player == null || !MasterRingsPlugin.HasRing(player, "MR_LichKingRing") || !MasterRingsPlugin.CorrectBiome(player, "MR_LichKingRing"))
+            if (player == null || !MasterRingsPlugin.HasRing(player, MasterRingsPlugin.Lich) || !MasterRingsPlugin.CorrectBiome(player, MasterRingsPlugin.Lich))
                 return true;
             string objectName = (__instance.name ?? string.Empty).ToLowerInvariant();
             string displayName = (__instance.m_name ?? string.Empty).ToLowerInvariant();
@@ -489,7 +489,7 @@ namespace AllaRio.MasterRings
             object requested = __args[0];
             if (requested is int hash ? hash != SEMan.s_statusEffectWet : !string.Equals(requested as string, "Wet", StringComparison.Ordinal))
                 return true;
-            if (!(___m_character is Player player) || !MasterRingsPlugin.HasRing(player, "MR_DreadfulRing")) return true;
+            if (!(___m_character is Player player) || !MasterRingsPlugin.HasRing(player, MasterRingsPlugin.Dreadful)) return true;
             // Returning false with a null result tells callers that no effect was added.
             __result = null;
             int key = player.GetInstanceID();
@@ -708,7 +708,7 @@ namespace AllaRio.MasterRings
         private static void Postfix(ref Vector3 __result)
         {
             var player = Player.m_localPlayer;
-            if (player == null || !MasterRingsPlugin.HasRing(player, "MR_WindMasterRing")) return;
+            if (player == null || !MasterRingsPlugin.HasRing(player, MasterRingsPlugin.Wind)) return;
             var ship = player.GetControlledShip();
             if (ship == null) return;
             Vector3 forward = ship.transform.forward; forward.y = 0f;
