@@ -319,23 +319,23 @@ namespace AllaRio.MasterRings
             // The paint mask is sampled on a 3x3 grid at 1 m spacing around the contact point, and
             // each channel is averaged. Example: if 4 of the 9 samples have blue 1 and the rest 0,
             // the average is about 0.44, which is above 0.4 and so counts as constructed.
-            float natural = 0f, dirtPath = 0f; int samples = 0;
+            float dirt = 0f, paved = 0f; int samples = 0;
             for (int z = -1; z <= 1; z++)
             {
                 for (int x = -1; x <= 1; x++)
                 {
                     Color color = hm.GetPaintMask(point + new Vector3(x, 0f, z));
-                    natural += color.r;
-                    dirtPath += color.b;
+                    dirt += color.r;
+                    paved += color.b;
                     samples++;
                 }
             }
-            natural /= samples;
-            dirtPath /= samples;
+            dirt /= samples;
+            paved /= samples;
             // The blue channel is tested before the red one. When both averages are above 0.4, the
             // surface is reported as Paved.
-            if (dirtPath > 0.4f) { surface = "Paved"; return true; }
-            if (natural > 0.4f) { surface = "DirtPath"; return true; }
+            if (paved > 0.4f) { surface = "Paved"; return true; }
+            if (dirt > 0.4f) { surface = "DirtPath"; return true; }
             surface = "Natural";
             return false;
         }
