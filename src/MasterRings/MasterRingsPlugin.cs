@@ -292,8 +292,7 @@ namespace AllaRio.MasterRings
 
         private static bool ComputeConstructedOrPath(Player p)
         {
-            string ignored;
-            return ComputeConstructedOrPath(p, out ignored);
+            return ComputeConstructedOrPath(p, out _);
         }
 
         private static bool ComputeConstructedOrPath(Player p, out string surface)
@@ -375,10 +374,10 @@ namespace AllaRio.MasterRings
         internal static object CharacterZdo(Character c)
         {
             if (c == null) { return null; }
-            // The casts use Unity's object truth test, so destroyed views count as missing as well
+            // The tests use Unity's object truth test, so destroyed views count as missing as well
             // as null ones.
-            ZNetView view = (bool)c.m_nViewOverride ? c.m_nViewOverride : c.GetComponent<ZNetView>();
-            if (!(bool)view || !view.IsValid()) { return null; }
+            ZNetView view = c.m_nViewOverride ? c.m_nViewOverride : c.GetComponent<ZNetView>();
+            if (!view || !view.IsValid()) { return null; }
             return view.GetZDO();
         }
         /// <summary>
@@ -411,7 +410,7 @@ namespace AllaRio.MasterRings
             bool result = GetZdoBool(CharacterZdo(c), BoundSkeletonZdoKey, false); if (cache != null) { cache.Bound = result; cache.BoundValidUntil = Time.time + 0.25f; }
             return result;
         }
-        internal static bool IsLichSkeleton(Character c) { object zdo = CharacterZdo(c); return IsSkeleton(c) && GetZdoBool(zdo, LichSkeletonZdoKey, false); }
+        internal static bool IsLichSkeleton(Character c) { return IsSkeleton(c) && GetZdoBool(CharacterZdo(c), LichSkeletonZdoKey, false); }
         internal static long NetworkNowTicks() { return ZNet.instance != null ? ZNet.instance.GetTime().Ticks : DateTime.UtcNow.Ticks; }
         internal static void BindSkeleton(Character c, Player followPlayer, float duration, bool lichRaised, float lichDamage)
         {
@@ -496,8 +495,8 @@ namespace AllaRio.MasterRings
                 if (player == null || player.IsDead()) { continue; }
                 // Only the local player's ring is read from equipment. Other players are judged by
                 // the flag they publish in their ZDO.
-                bool ring = player == Player.m_localPlayer ? HasRing(player, Dreadful) : GetZdoBool(CharacterZdo(player), DreadfulEquippedZdoKey, false);
-                if (!ring) { continue; }
+                bool wearsRing = player == Player.m_localPlayer ? HasRing(player, Dreadful) : GetZdoBool(CharacterZdo(player), DreadfulEquippedZdoKey, false);
+                if (!wearsRing) { continue; }
                 float distance = (player.transform.position - skeleton.transform.position).sqrMagnitude;
                 if (distance <= bestDistance) { best = player; bestDistance = distance; }
             }
