@@ -1,8 +1,6 @@
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 

@@ -1,11 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using HarmonyLib;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Utils;
-using UnityEngine;
 
 namespace AllaRio.MasterRings
 {
