@@ -361,9 +361,9 @@ namespace AllaRio.MasterRings
             int key = victim.GetInstanceID();
             string prefab = MasterRingsPlugin.PrefabNameOf(victim.gameObject);
             var killer = hit.GetAttacker() as Player;
-            // Only a player wearing the published Lich ring qualifies. Bosses, players and tamed
-            // creatures are screened out by CanRaise.
-            if (!RingCreatureRules.CanRaise(prefab, victim.IsBoss(), MasterRingsPlugin.IsPlayerOrTamed(victim))
+            // Only a player wearing the published Lich ring qualifies. Bosses and player allies,
+            // such as players and tamed creatures, are screened out by CanRaise.
+            if (!RingCreatureRules.CanRaise(prefab, victim.IsBoss(), MasterRingsPlugin.IsPlayerAlly(victim))
                 || killer == null || !MasterRingsPlugin.HasPublishedLichRing(killer))
             { LastDamage.Remove(key); return; }
             LastDamage[key] = new DeathContext {
@@ -410,7 +410,7 @@ namespace AllaRio.MasterRings
             // Removed before any check so that a single death is handled only once.
             LastDamage.Remove(victim.GetInstanceID());
             bool absolute = AbsoluteExclusion(damaged.VictimPrefab);
-            bool whitelistAllowed = RingCreatureRules.CanRaise(damaged.VictimPrefab, victim.IsBoss(), MasterRingsPlugin.IsPlayerOrTamed(victim));
+            bool whitelistAllowed = RingCreatureRules.CanRaise(damaged.VictimPrefab, victim.IsBoss(), MasterRingsPlugin.IsPlayerAlly(victim));
             string killerName = damaged.Killer == null ? "none" : damaged.Killer.GetPlayerName();
             bool ringEligible = damaged.Killer != null && MasterRingsPlugin.HasPublishedLichRing(damaged.Killer);
             MasterRingsPlugin.DiagnosticLog("Lich King death: victim=" + damaged.VictimPrefab + ", whitelist=" + whitelistAllowed + ", excluded=" + absolute + ", killer=" + killerName + ", ring=" + ringEligible);

@@ -111,8 +111,8 @@ namespace AllaRio.MasterRings
             foreach (string ring in new[] { Meadows, Sylvian, Dreadful, Wind, Lich })
             {
                 GameObject ringPrefab = ZNetScene.instance.GetPrefab(ring);
-                ItemDrop component = ringPrefab == null ? null : ringPrefab.GetComponent<ItemDrop>();
-                Logger.LogInfo("Trade invariant: " + ring + " value=" + (component == null ? "missing" : component.m_itemData.m_shared.m_value.ToString()));
+                ItemDrop ringDrop = ringPrefab == null ? null : ringPrefab.GetComponent<ItemDrop>();
+                Logger.LogInfo("Trade invariant: " + ring + " value=" + (ringDrop == null ? "missing" : ringDrop.m_itemData.m_shared.m_value.ToString()));
             }
             foreach (string materialPrefab in new[] { "TrophyGoblinKing", "GoblinTotem", "BlackMarble", "Wisp", "Skeleton" })
             { Logger.LogInfo("Prefab check: " + materialPrefab + "=" + (ZNetScene.instance.GetPrefab(materialPrefab) == null ? "MISSING" : "OK")); }
@@ -390,7 +390,7 @@ namespace AllaRio.MasterRings
         internal static bool GetZdoBool(object zdo, string key, bool fallback) { return zdo is ZDO z ? z.GetBool(key, fallback) : fallback; }
         internal static long GetZdoLong(object zdo, string key, long fallback) { return zdo is ZDO z ? z.GetLong(key, fallback) : fallback; }
         internal static float GetZdoFloat(object zdo, string key, float fallback) { return zdo is ZDO z ? z.GetFloat(key, fallback) : fallback; }
-        internal static bool IsPlayerOrTamed(Character c) => PlayerAlliance.IsPlayerAlly(c);
+        internal static bool IsPlayerAlly(Character c) => PlayerAlliance.IsPlayerAlly(c);
 
         internal static void SetBoundSkeletonNetworkFlag(Character c, bool value)
         {
@@ -633,7 +633,7 @@ namespace AllaRio.MasterRings
                 // Only skeletons this client owns, that are alive, not bosses and not already
                 // allied are bound. A skeleton that is already bound has the Players faction, so
                 // it is skipped here and its timer is not extended.
-                if (character == null || !character.IsOwner() || character.IsDead() || character.IsBoss() || !IsSkeleton(character) || IsPlayerOrTamed(character)) { continue; }
+                if (character == null || !character.IsOwner() || character.IsDead() || character.IsBoss() || !IsSkeleton(character) || IsPlayerAlly(character)) { continue; }
                 Player wearer = DreadfulWearerNear(character);
                 if (wearer == null) { continue; }
                 try { BindSkeleton(character, wearer, 30f, false, 0f); }
